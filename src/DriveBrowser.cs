@@ -67,6 +67,15 @@ namespace Tinker.AirMount
 
         private void Proxy_DeviceUnmountedEvent(object sender, DeviceUnmountedEventArgs e)
         {
+            string path = GetNamespacePath(e.ItemPath);
+            if (string.IsNullOrEmpty(path))
+            {
+                logger.Warn("DeviceUnmounted: Item path is null");
+                return;
+            }
+
+            DriveCache.Instance.UncacheItemAtPath(path);
+            RefreshDirectoryPath(System.IO.Path.GetDirectoryName(path));
         }
 
         /// <summary>

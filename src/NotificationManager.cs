@@ -36,7 +36,7 @@ namespace Tinker.AirMount
 		private NotificationManager()
 		{ }
 
-		public void ShowDeleteError( string path, string reason, object context, CompletionAction completion )
+		public void ShowDeleteError( string path, string reason, object context = null, CompletionAction completion = null )
 		{
 			// The dialog runs on a thread-pool thread, so the caller isn't blocked. The completion
 			// runs on that thread after the user closes the dialog, always with yes = true.
@@ -49,7 +49,7 @@ namespace Tinker.AirMount
 			} );
 		}
 
-		public void ShowNewFolderError( string path, string reason, object context, CompletionAction completion )
+		public void ShowNewFolderError( string path, string reason, object context = null, CompletionAction completion = null )
 		{
 			Task.Run( () =>
 			{
@@ -60,7 +60,7 @@ namespace Tinker.AirMount
 			} );
 		}
 
-		public void ShowMoveError( string path, string reason, object context, CompletionAction completion )
+		public void ShowMoveError( string path, string reason, object context = null, CompletionAction completion = null )
 		{
 			Task.Run( () =>
 			{

@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 
 using Tinker.Kit;
 
-using IconLib;
-
 using NLog;
 
 namespace Tinker.AirMount
