@@ -217,6 +217,8 @@ namespace AirMountTypeLib
 		{
 			lock ( sync )
 			{
+				if ( poll == null )
+					return;
 				Raise( s => s.ServerStopped() );
 				sinks.Clear();
 				thumbnails.Clear();

@@ -60,7 +60,7 @@ namespace Explorer
 		/// <summary>Registers the extension as regasm does, then loads its root folder.</summary>
 		public void Start( string assemblyName )
 		{
-			NSEItem.HostRequest += ( request, item ) => Print( $"[shell] {request}: {Describe( item )}" );
+			NSEItem.HostRequest += ( request, item ) => Print( $"[shell] {request}: " + ( request == "refresh" ? Describe( item ) : $"\"{item.GetDisplayName()}\"" ) );
 			Assembly assembly = Assembly.Load( assemblyName );
 			foreach ( Type type in assembly.GetTypes() )
 				foreach ( MethodInfo method in type.GetMethods( BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic ) )
@@ -83,7 +83,7 @@ namespace Explorer
 			NSEItem item = Root;
 			foreach ( string name in path.Split( new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries ) )
 			{
-				NSEFolder folder = item as NSEFolder ?? throw new ArgumentException( $"{Describe( item )} is not a folder" );
+				NSEFolder folder = item as NSEFolder ?? throw new ArgumentException( $"\"{item.GetDisplayName()}\" is not a folder" );
 				item = folder.GetChildFromDisplayName( new GetChildFromDisplayNameEventArgs { DisplayName = name } )
 					?? throw new ArgumentException( $"\"{name}\" not found" );
 			}
@@ -101,13 +101,11 @@ namespace Explorer
 				?? throw new ArgumentException( $"\"{name}\" not found" ) ).ToArray();
 		}
 
-		private string Describe( NSEItem item )
+		/// <summary>A folder's name (the root has none) and the items of its view.</summary>
+		private static string Describe( NSEItem item )
 		{
-			if ( item is NSEFolder folder && item.GetDisplayName().Length == 0 )
-				return "(root): " + string.Join( ", ", folder.View.Select( i => i.GetDisplayName() ) );
-			if ( item is NSEFolder other )
-				return $"\"{other.GetDisplayName()}\": " + string.Join( ", ", other.View.Select( i => i.GetDisplayName() ) );
-			return $"\"{item.GetDisplayName()}\"";
+			string name = item.GetDisplayName().Length == 0 ? "(root)" : $"\"{item.GetDisplayName()}\"";
+			return name + ": " + string.Join( ", ", ( (NSEFolder)item ).View.Select( i => i.GetDisplayName() ) );
 		}
 
 		private string Column( NSEItem item, ShellColumn column )
