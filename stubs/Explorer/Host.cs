@@ -84,8 +84,7 @@ namespace Explorer
 			foreach ( string name in path.Split( new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries ) )
 			{
 				NSEFolder folder = item as NSEFolder ?? throw new ArgumentException( $"\"{item.GetDisplayName()}\" is not a folder" );
-				item = folder.GetChildFromDisplayName( new GetChildFromDisplayNameEventArgs { DisplayName = name } )
-					?? throw new ArgumentException( $"\"{name}\" not found" );
+				item = Child( folder, name );
 			}
 			return item;
 		}
@@ -95,10 +94,15 @@ namespace Explorer
 			return Resolve( path ) as NSEFolder ?? throw new ArgumentException( $"{path} is not a folder" );
 		}
 
+		private static NSEItem Child( NSEFolder folder, string name )
+		{
+			return folder.GetChildFromDisplayName( new GetChildFromDisplayNameEventArgs { DisplayName = name } )
+				?? throw new ArgumentException( $"\"{name}\" not found" );
+		}
+
 		private NSEItem[] Children( NSEFolder folder, IEnumerable<string> names )
 		{
-			return names.Select( name => folder.GetChildFromDisplayName( new GetChildFromDisplayNameEventArgs { DisplayName = name } )
-				?? throw new ArgumentException( $"\"{name}\" not found" ) ).ToArray();
+			return names.Select( name => Child( folder, name ) ).ToArray();
 		}
 
 		/// <summary>A folder's name (the root has none) and the items of its view.</summary>
