@@ -419,7 +419,7 @@ namespace Tinker.AirMount
                 }
 
                 // alert user
-                NotificationManager.Instance.ShowDeleteError(path, reason);
+                NotificationManager.Instance.ShowRenameError(path, reason);
             }
         }
 
@@ -437,11 +437,10 @@ namespace Tinker.AirMount
         void DidCreateItem(string path, FileMetadata metadata)
         {
             logger.Debug("Did create item ({0}) {1}", path, metadata);
-			// Reaching the else branch assumes the cached item is a DriveFolder. If nothing is
-			// cached at path, item is null, is not a DriveFile, and the cast yields null, so the
-			// permission assignment throws.
+			// Only a cached folder takes the permission the service gave it; a file, or nothing
+			// cached at path, is left as it is.
 			var item = DriveCache.Instance.ItemAtPath(path);
-            if (item is DriveFile)
+            if (!(item is DriveFolder))
             {
                 return;
             }
@@ -456,15 +455,15 @@ namespace Tinker.AirMount
         {
             logger.Warn("Did not create item ({0}) due to {1}", path, reason);
 			// Only a failed folder creation is undone and reported. A failed file creation leaves
-			// the optimistic item in place.
+			// the optimistic item in place. With nothing cached at path, the error is still reported.
 			var item = DriveCache.Instance.ItemAtPath(path);
             if (item is DriveFile)
             {
                 return;
             }
-            else // item is DriveFolder
+            else // item is DriveFolder, or nothing is cached at path
             {
-                item.Delete();
+                item?.Delete();
                 DriveCache.Instance.UncacheItemAtPath(path);
                 NotificationManager.Instance.ShowNewFolderError(path, reason);
             }
@@ -481,8 +480,8 @@ namespace Tinker.AirMount
         void DidNotMoveItem(string from, string to, string reason)
         {
             logger.Warn("Did not move item ({0}) to ({1}) due to {2}", from, to, reason);
-            // cancel item's from-to record and remove optimistic ui update
-            DriveCache.Instance.ItemAtPath(to).Delete();
+            // cancel item's from-to record and remove optimistic ui update, if it is still cached
+            DriveCache.Instance.ItemAtPath(to)?.Delete();
             DriveCache.Instance.UncacheItemAtPath(to);
             NotificationManager.Instance.ShowMoveError(from, reason);
         }

@@ -151,9 +151,9 @@ namespace Tinker.AirMount
         public DriveFolder(string parentFolder, string name, DateTime modified)
         {
             this.fullPath     =   System.IO.Path.Combine(parentFolder, name);
-            // The device name is the first component of the parent path. The two other
-            // constructors leave deviceName null.
-            this.deviceName   =   parentFolder.FirstPathComponent();
+            // The device name is the first component of the folder's own path, so a device
+            // folder names itself. The two other constructors leave deviceName null.
+            this.deviceName   =   this.fullPath.FirstPathComponent();
             this.name         =   name;
             this.modified   =   modified;
         }
@@ -579,6 +579,7 @@ namespace Tinker.AirMount
                 return _DetermineDragDropEffect(e);
 
             bool    supportsFolder  =   (this.permission & FilesystemPermission.WRITE_FOLDERS) == FilesystemPermission.WRITE_FOLDERS;
+            bool    supportsFile    =   (this.permission & FilesystemPermission.WRITE_FILES) == FilesystemPermission.WRITE_FILES;
 
             // DataObject might be set in GetDataObject above to contain list of virtual paths on AirMount.
             string  dataFormat  =   DataFormats.GetFormat(Constants.VFILES_DATA_FORMAT).Name;
@@ -591,13 +592,13 @@ namespace Tinker.AirMount
                     {
                         var     metadata    =   DriveCache.Instance.ItemAtPath(vPath);
 
-                        // With folder writes only, any dropped folder refuses the drop. Without
-                        // them, any dropped file does. Paths that are not in the cache pass both
-                        // checks.
-                        if (supportsFolder  &&  metadata is DriveFolder)
+                        // Without folder writes, any dropped folder refuses the drop. Without
+                        // file writes, any dropped file does. Paths that are not in the cache pass
+                        // both checks.
+                        if (!supportsFolder  &&  metadata is DriveFolder)
                             return DragDropEffects.None;
 
-                        if (!supportsFolder  &&  metadata is DriveFile)
+                        if (!supportsFile  &&  metadata is DriveFile)
                             return DragDropEffects.None;
                     }
                 }
@@ -641,10 +642,10 @@ namespace Tinker.AirMount
 
                 // These use the non-short-circuit & on bools, which gives the same result as &&
                 // here.
-                if (supportsFolder  &  isFolder)
+                if (!supportsFolder  &  isFolder)
                     return DragDropEffects.None;
 
-                if (!supportsFolder  &  !isFolder)
+                if (!supportsFile  &  !isFolder)
                     return DragDropEffects.None;
             }
 
@@ -940,6 +941,7 @@ namespace Tinker.AirMount
                 //  Right click on background delete
                 this.Delete();
                 DriveBrowser.Instance.DeleteItem(this.fullPath);
+                DriveCache.Instance.UncacheItemAtPath(this.fullPath);
                 didDelete   =   true;
             }
             else
@@ -963,6 +965,7 @@ namespace Tinker.AirMount
                     if (!string.IsNullOrEmpty(path))
                     {
                         DriveBrowser.Instance.DeleteItem(path);
+                        DriveCache.Instance.UncacheItemAtPath(path);
                         didDelete = true;
                     }
                 }
@@ -1692,11 +1695,13 @@ namespace Tinker.AirMount
                 }
 
                 // File.Create overwrites an existing file of the same name. The finally block
-                // disposes the stream even when the copy throws partway.
-                FileStream  outputFile  =   System.IO.File.Create(outputPath);
+                // closes both streams even when creating the file or the copy throws partway.
+                FileStream  outputFile  =   null;
 
                 try
                 {
+                    outputFile  =   System.IO.File.Create(outputPath);
+
                     while ((bytesRead = content.Read(buffer, 0, buffer.Length)) != 0)
                     {
                         outputFile.Write(buffer, 0, bytesRead);
@@ -1711,6 +1716,8 @@ namespace Tinker.AirMount
                 }
                 finally
                 {
+                    content.Close();
+
                     if (outputFile != null)
                         ((IDisposable) outputFile).Dispose();
                 }

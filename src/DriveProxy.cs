@@ -802,9 +802,9 @@ namespace Tinker.AirMount
 		{
 			lock (pingRetryCounterLock)
 			{
-				// Equality check relies on the counter rising by exactly one and being reset once
-				// it hits the limit.
-				return (pingRetryCounter == MAX_NUMBER_OF_PING_RETRY);
+				// Callbacks that overlap can each increment the counter after one check, so it may
+				// pass the limit; any count at or above it is exhausted.
+				return (pingRetryCounter >= MAX_NUMBER_OF_PING_RETRY);
 			}
 		}
 

@@ -37,29 +37,28 @@ namespace Tinker.AirMount
 
 			try
 			{
-				// File.OpenWrite doesn't truncate, so if a new icon is shorter than an older .ico
-				// at that path, stale bytes are left at the end. The stream is opened before the
-				// image loads, so a failed load can still create an empty file.
-				using ( FileStream fs = File.OpenWrite( newPath ) )
+				// The image and its icon are made before the .ico is opened, so a failed load leaves
+				// an older .ico at that path as it was. File.Create truncates that older file, so no
+				// stale bytes are left after a shorter new icon.
+				using ( Image image = RotatedImageBasedOnEXIF( filePath ) )
 				{
-					Image image = RotatedImageBasedOnEXIF( filePath );
 					if ( image == null )
 					{
 						logger.Error( "Failed to create icon from filepath ({0}) due to image rotation error", filePath );
 						return false;
 					}
 
-					Icon icon = IconFromImage( image, 256, 256 );
-					if ( icon == null )
+					using ( Icon icon = IconFromImage( image, 256, 256 ) )
 					{
-						logger.Error( "Failed to create icon from filepath ({0}) due to icon from image error", filePath );
-						image.Dispose();
-						return false;
+						if ( icon == null )
+						{
+							logger.Error( "Failed to create icon from filepath ({0}) due to icon from image error", filePath );
+							return false;
+						}
+
+						using ( FileStream fs = File.Create( newPath ) )
+							icon.Save( fs );
 					}
-
-					icon.Save( fs );
-
-					image.Dispose();
 				}
 			}
 			catch ( Exception e )
@@ -168,7 +167,7 @@ namespace Tinker.AirMount
 
 			// Tweak the image to a new Bitmap with new size and
 			// interpolation mode high quality bicubic
-			Bitmap convertedImage;
+			Bitmap convertedImage = null;
 			try
 			{
 				convertedImage = new Bitmap( (int)newWidth, (int)newHeight, PixelFormat.Format32bppArgb );
@@ -184,12 +183,14 @@ namespace Tinker.AirMount
 			catch ( Exception e )
 			{
 				logger.Error( "Failed to create icon from image due to {0}", e.Message );
+				convertedImage?.Dispose();
 				return null;
 			}
 
 			// Create a icon resource based on our small image
 			SingleIcon resizedIcon = new MultiIcon().Add( "Icon1" );
-			resizedIcon.CreateFrom( convertedImage );
+			using ( convertedImage )
+				resizedIcon.CreateFrom( convertedImage );
 			return resizedIcon.Icon;
 		}
 	}

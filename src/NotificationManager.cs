@@ -70,5 +70,16 @@ namespace Tinker.AirMount
 				completion?.Invoke( true, context );
 			} );
 		}
+
+		public void ShowRenameError( string path, string reason, object context = null, CompletionAction completion = null )
+		{
+			Task.Run( () =>
+			{
+				string title = Properties.Resources.RenameErrorTitle;
+				MessageBox.Show( string.Format( Properties.Resources.RenameErrorMessage, path.LastPathComponent(), reason ), title, MessageBoxButtons.OK );
+
+				completion?.Invoke( true, context );
+			} );
+		}
 	}
 }

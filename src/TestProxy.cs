@@ -137,16 +137,15 @@ namespace Tinker.AirMount
                 FileSize = 1024,
                 Permission = (FilesystemPermission) 897
             });
-            // Size and date are read from a real picture in the user's Pictures folder, so
-            // FileInfo.Length throws FileNotFoundException at construction when that file is
-            // absent.
+            // Size and date are read from a real picture in the user's Pictures folder; while
+            // that file is absent, its size is 0.
             FileInfo fileInfo = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "IMG_0166.JPG"));
             list.Add(new FileMetadata
             {
                 Identifier = Guid.NewGuid().ToString(),
                 ResourcePath = "/Jordan's iPhone/Drive/IMG_0166.JPG",
                 ModificationDate = fileInfo.LastWriteTime,
-                FileSize = fileInfo.Length,
+                FileSize = fileInfo.Exists ? fileInfo.Length : 0,
                 Permission = (FilesystemPermission) 897
             });
             tables.Set(@"\Jordan's iPhone\Drive", list);
@@ -169,13 +168,12 @@ namespace Tinker.AirMount
         }
 
         /// <summary>
-        /// Only searches the table named after the path's first component, so it finds items
-        /// directly under a device (for example "\Jordan's iPhone\Drive") but not items nested
-        /// deeper.
+        /// Searches the table of the item's parent folder: "\\" for a device, "\Jordan's iPhone"
+        /// for "\Jordan's iPhone\Drive".
         /// </summary>
         public override FileMetadata AttributesOfItem(string path)
         {
-            string key = "\\" + path.FirstPathComponent();
+            string key = path.Substring(0, Math.Max(1, path.LastIndexOf('\\')));
             List<FileMetadata> list = null;
 
             if (tables.TryGetValue(key, out list))
@@ -188,10 +186,11 @@ namespace Tinker.AirMount
         }
 
         /// <summary>
-        /// Static, so one conversion at a time runs across every TestProxy, and it is read and
-        /// written from both the caller and the delayed task without a lock.
+        /// Static, so one conversion at a time runs across every TestProxy. The caller checks and
+        /// sets it under convertingLock; the delayed task only clears it.
         /// </summary>
         static bool converting = false;
+        static readonly object convertingLock = new object();
         /// <summary>
         /// Always converts the same sample picture whatever path is asked for, and returns null
         /// until the .ico exists so the caller shows no thumbnail yet.
@@ -206,11 +205,15 @@ namespace Tinker.AirMount
                 converting = false;
                 return output;
             }
-            // A conversion is already pending, so no second delayed task is queued.
-            if (converting)
-                return null;
+            // A conversion is already pending, so no second delayed task is queued. The check and
+            // the set are made under one lock, so two callers can't both queue one.
+            lock (convertingLock)
+            {
+                if (converting)
+                    return null;
 
-            converting = true;
+                converting = true;
+            }
             // After a 3 second delay the icon is built in the background, and the cached file for
             // the path is told to refresh so Explorer asks for the thumbnail again and now finds
             // the .ico.
@@ -239,7 +242,7 @@ namespace Tinker.AirMount
         }
 
         /// <summary>
-        /// Writes a single-image .ico whose image data is a JPEG-encoded bitmap, with a 22-byte
+        /// Writes a single-image .ico whose image data is a PNG-encoded bitmap, with a 22-byte
         /// header (6-byte file header plus 16-byte directory entry) placed before it.
         /// </summary>
         bool ConvertToIcon(Stream input, Stream output, int size = 16, bool preserveAspectRatio = false )
@@ -259,12 +262,14 @@ namespace Tinker.AirMount
             
         
             Bitmap newBitmap = new Bitmap(inputBitmap, new Size(width, height));
+            inputBitmap.Dispose();
             if(null == newBitmap)
                 return false;
         
         
             using (MemoryStream memoryStream = new MemoryStream()) {
-                newBitmap.Save(memoryStream, ImageFormat.Jpeg);
+                newBitmap.Save(memoryStream, ImageFormat.Png);
+                newBitmap.Dispose();
 
                 BinaryWriter writer = new BinaryWriter(output);
                 if(null == output || null == writer)

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using Tinker.Kit;
 using Xunit;
 using static Tinker.AirMount.Tests.World;
 
@@ -32,6 +33,17 @@ namespace Tinker.AirMount.Tests
 				"[dialog] Could Not Create Folder: The folder \"New Folder\" could not be created: An item named \"New Folder\" already exists" ) ) );
 			Assert.Contains( "[shell] remove: \"New Folder\"", Printed( mark ) );
 			Assert.Empty( Host.Folder( "/N8r/Drive" ).View );
+
+			// The service's answers for paths that nothing caches: a success is taken, a refusal still alerts.
+			Make( "N8r/Drive/Taken/" );
+			var metadata = new FileMetadata { ResourcePath = "/Drive/Folder/" };
+			int failures = Log( "Event handler failed" ).Length;
+			DriveBrowser.Instance.CreateItem( Ns( "N8r", "Drive", "Made" ), metadata );
+			DriveBrowser.Instance.CreateItem( Ns( "N8r", "Drive", "Taken" ), metadata );
+			Assert.True( Eventually( () => Printed( mark ).Contains(
+				"[dialog] Could Not Create Folder: The folder \"Taken\" could not be created: An item named \"Taken\" already exists" ) ) );
+			Assert.True( Directory.Exists( Path.Combine( Mount, "N8r/Drive/Made" ) ) );
+			Assert.Equal( failures, Log( "Event handler failed" ).Length );
 		}
 
 		[Fact]
@@ -55,7 +67,7 @@ namespace Tinker.AirMount.Tests
 			folder.EnumerateChildren();
 			int mark = Mark;
 			Run( "rename /RN9r/Drive a.txt b.txt" );
-			Assert.True( Eventually( () => Printed( mark ).Contains( "[dialog] Could Not Delete: \"a.txt\" could not be deleted: An item named \"b.txt\" already exists" ) ) );
+			Assert.True( Eventually( () => Printed( mark ).Contains( "[dialog] Could Not Rename: \"a.txt\" could not be renamed: An item named \"b.txt\" already exists" ) ) );
 			Assert.Equal( new[] { "a.txt", "b.txt" }, folder.View.Select( i => i.GetDisplayName() ).OrderBy( n => n ) );
 			Assert.IsType<DriveFile>( DriveCache.Instance.ItemAtPath( Ns( "RN9r", "Drive", "a.txt" ) ) );
 			Assert.True( File.Exists( Path.Combine( Mount, "RN9r/Drive/a.txt" ) ) );
@@ -67,10 +79,11 @@ namespace Tinker.AirMount.Tests
 			Make( "D10/Drive/a.txt" );
 			Make( "D10/Drive/Sub/in.txt" );
 			Assert.Contains( "[shell] remove: \"a.txt\"", Run( "delete /D10/Drive a.txt" ) );
+			Assert.Null( DriveCache.Instance.ItemAtPath( Ns( "D10", "Drive", "a.txt" ) ) );
 			Assert.True( Eventually( () => !File.Exists( Path.Combine( Mount, "D10/Drive/a.txt" ) ) ) );
 			Run( "delete /D10/Drive/Sub" );
+			Assert.Null( DriveCache.Instance.ItemAtPath( Ns( "D10", "Drive", "Sub" ) ) );
 			Assert.True( Eventually( () => !Directory.Exists( Path.Combine( Mount, "D10/Drive/Sub" ) ) ) );
-			Assert.True( Eventually( () => DriveCache.Instance.ItemAtPath( Ns( "D10", "Drive", "a.txt" ) ) == null ) );
 		}
 
 		[Fact]

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using LogicNP.EZNamespaceExtensions;
+using Tinker.Kit;
 using Xunit;
 using static Tinker.AirMount.Tests.World;
 
@@ -62,6 +63,20 @@ namespace Tinker.AirMount.Tests
 			fromDisk.SetData( DataFormats.FileDrop, new[] { Disk( "e13.txt", "E" ) } );
 			Assert.Equal( DragDropEffects.Copy, Enter( "/F13/Drive", fromDisk ) );
 			Assert.Equal( DragDropEffects.None, Enter( "/F13", fromDisk ) );
+
+			// A folder that takes only folders, and a read-only device, which takes nothing.
+			var folderDrag = new GetDataObjectEventArgs( new[] { Host.Resolve( "/E13/Drive/Sub" ) } );
+			Host.Folder( "/E13/Drive" ).GetDataObject( folderDrag );
+			var folderFromDisk = new NSEDataObject();
+			folderFromDisk.SetData( DataFormats.FileDrop, new[] { Disk( "e13dir" ) } );
+			Make( "F13/Albums/" );
+			( (DriveFolder)Host.Folder( "/F13/Albums" ) ).permission = FilesystemPermission.Read | FilesystemPermission.WRITE_FOLDERS;
+			Assert.Equal( DragDropEffects.Copy, Enter( "/F13/Albums", folderDrag.DataObject ) );
+			Assert.Equal( DragDropEffects.None, Enter( "/F13/Albums", drag.DataObject ) );
+			Assert.Equal( DragDropEffects.Copy, Enter( "/F13/Albums", folderFromDisk ) );
+			Assert.Equal( DragDropEffects.None, Enter( "/F13/Albums", fromDisk ) );
+			Assert.Equal( DragDropEffects.None, Enter( "/F13", folderDrag.DataObject ) );
+			Assert.Equal( DragDropEffects.None, Enter( "/F13", folderFromDisk ) );
 		}
 
 		[Fact]
@@ -81,6 +96,13 @@ namespace Tinker.AirMount.Tests
 			Assert.Equal( "C", File.ReadAllText( Path.Combine( Mount, "P14/Drive/note.txt" ) ) );
 			Run( $"dropcontent \"{Disk( "c14.txt", "C" )}\" ../escape.txt to /P14/Drive" );
 			Assert.False( File.Exists( Path.Combine( Mount, "P14/escape.txt" ) ) );
+
+			// Contents that can't be written, under the name of a folder, still have their stream closed.
+			var content = new MemoryStream( new byte[] { 1 } );
+			var data = new NSEDataObject();
+			data.SetFileContents( new[] { new FileDescriptor { FileName = "dir", FileSize = 1 } }, new Stream[] { content } );
+			Record.Exception( () => Host.Folder( "/P14/Drive" ).DragDrop( new NSEDragEventArgs { Data = data, Effect = DragDropEffects.Copy } ) );
+			Assert.False( content.CanRead );
 		}
 
 		[Fact]
@@ -89,6 +111,7 @@ namespace Tinker.AirMount.Tests
 			Make( "W15/Drive/a.txt", "A" );
 			Make( "W15/Drive/b.txt", "B" );
 			Make( "W15/Drive/Sub/b.txt", "old" );
+			Make( "W15/Drive/Other/b.txt", "other" );
 			Assert.Contains( "effect: Move", Run( "drag /W15/Drive a.txt to /W15/Drive/Sub" ) );
 			Assert.True( Eventually( () => File.Exists( Path.Combine( Mount, "W15/Drive/Sub/a.txt" ) ) ) );
 			Assert.False( File.Exists( Path.Combine( Mount, "W15/Drive/a.txt" ) ) );
@@ -99,6 +122,11 @@ namespace Tinker.AirMount.Tests
 			Assert.Contains( "[shell] remove: \"b.txt\"", Printed( mark ) );
 			Assert.Equal( "old", File.ReadAllText( Path.Combine( Mount, "W15/Drive/Sub/b.txt" ) ) );
 			Assert.Equal( "B", File.ReadAllText( Path.Combine( Mount, "W15/Drive/b.txt" ) ) );
+
+			// A refusal for a destination that nothing caches still alerts.
+			mark = Mark;
+			DriveBrowser.Instance.MoveItem( Ns( "W15", "Drive", "b.txt" ), Ns( "W15", "Drive", "Other", "b.txt" ), false );
+			Assert.True( Eventually( () => Printed( mark ).Contains( "[dialog] Could Not Move: \"b.txt\"" ) ) );
 		}
 
 		[Fact]

@@ -83,6 +83,15 @@ namespace Tinker.AirMount.Tests
 		}
 
 		[Fact]
+		public void TheTestProxyFindsItsDevicesAndFilesWithoutTheSamplePicture()
+		{
+			var proxy = new TestProxy();
+			Assert.Equal( "/Jordan's iPhone/", proxy.AttributesOfItem( "\\Jordan's iPhone" ).ResourcePath );
+			Assert.Equal( "/Jordan's iPhone/Drive/", proxy.AttributesOfItem( "\\Jordan's iPhone\\Drive" ).ResourcePath );
+			Assert.Equal( 1024, proxy.AttributesOfItem( "\\Jordan's iPhone\\Drive\\sample.pdf" ).FileSize );
+		}
+
+		[Fact]
 		public void ContextMenusFollowThePermissions()
 		{
 			Make( "M7/Drive/a.txt" );

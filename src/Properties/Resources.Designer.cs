@@ -82,5 +82,17 @@ namespace Tinker.AirMount.Properties {
                 return ResourceManager.GetString("NewFolderErrorTitle", resourceCulture);
             }
         }
+
+        internal static string RenameErrorMessage {
+            get {
+                return ResourceManager.GetString("RenameErrorMessage", resourceCulture);
+            }
+        }
+
+        internal static string RenameErrorTitle {
+            get {
+                return ResourceManager.GetString("RenameErrorTitle", resourceCulture);
+            }
+        }
     }
 }
