@@ -573,13 +573,11 @@ namespace Tinker.AirMount
         /// </summary>
         private DragDropEffects   DetermineDragDropEffect(NSEDragEventArgs e)
         {
-            bool    supportsFolderOnly  =   (this.permission & FilesystemPermission.WRITE_FOLDERS) == FilesystemPermission.WRITE_FOLDERS;
-
-            if (supportsFolderOnly && (this.permission & FilesystemPermission.WRITE_FILES) == FilesystemPermission.WRITE_FILES)
-                return _DetermineDragDropEffect(e);
-
             bool    supportsFolder  =   (this.permission & FilesystemPermission.WRITE_FOLDERS) == FilesystemPermission.WRITE_FOLDERS;
             bool    supportsFile    =   (this.permission & FilesystemPermission.WRITE_FILES) == FilesystemPermission.WRITE_FILES;
+
+            if (supportsFolder && supportsFile)
+                return DetermineDragDropEffectByMode(e);
 
             // DataObject might be set in GetDataObject above to contain list of virtual paths on AirMount.
             string  dataFormat  =   DataFormats.GetFormat(Constants.VFILES_DATA_FORMAT).Name;
@@ -603,7 +601,7 @@ namespace Tinker.AirMount
                     }
                 }
 
-                return _DetermineDragDropEffect(e);
+                return DetermineDragDropEffectByMode(e);
             }
 
             object  data    =   e.Data.GetData(DataFormats.FileDrop);
@@ -640,27 +638,23 @@ namespace Tinker.AirMount
                 // exist, so a stale path here causes an exception during drag-over.
                 isFolder    =   (System.IO.File.GetAttributes(file) & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory;
 
-                // These use the non-short-circuit & on bools, which gives the same result as &&
-                // here.
-                if (!supportsFolder  &  isFolder)
+                if (!supportsFolder  &&  isFolder)
                     return DragDropEffects.None;
 
-                if (!supportsFile  &  !isFolder)
+                if (!supportsFile  &&  !isFolder)
                     return DragDropEffects.None;
             }
 
-            return _DetermineDragDropEffect(e);
+            return DetermineDragDropEffectByMode(e);
         }
 
         /// <summary>
         /// A move is offered only within the same device. Across devices, or from outside the
         /// namespace, the drop is always a copy.
         /// </summary>
-        private DragDropEffects     _DetermineDragDropEffect(NSEDragEventArgs e)
+        private DragDropEffects     DetermineDragDropEffectByMode(NSEDragEventArgs e)
         {
-            var     mode            =   DetermineDragDropMode(e);
-
-            switch (mode) {
+            switch (DetermineDragDropMode(e)) {
                 case DragDropModes.WithinNamespaceWithinDevice:
                     return DragDropEffects.Move;
 
