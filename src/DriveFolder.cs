@@ -723,7 +723,7 @@ namespace Tinker.AirMount
             switch (DetermineDragDropMode(e))
             {
                 case DragDropModes.WithinNamespaceWithinDevice:
-                    this.DragDropWithinNamesapceWithinDevice(e);
+                    this.DragDropWithinNamespaceWithinDevice(e);
                     break;
 
                 case DragDropModes.WithinNamespaceButAcrossDevices:
@@ -1117,16 +1117,16 @@ namespace Tinker.AirMount
         /// Moves items within one device: each item is re-cached under this folder and the device
         /// is asked to move it. The view is refreshed once after all items.
         /// </summary>
-        private void DragDropWithinNamesapceWithinDevice(NSEDragEventArgs e)
+        private void DragDropWithinNamespaceWithinDevice(NSEDragEventArgs e)
         {
-			DriveFolder.logger.Debug("DragDropWithinNamesapceWithinDevice: Drop to folder ({0})", this.fullPath);
+			DriveFolder.logger.Debug("DragDropWithinNamespaceWithinDevice: Drop to folder ({0})", this.fullPath);
 
             string  dataFormat  =   DataFormats.GetFormat(Constants.VFILES_DATA_FORMAT).Name;
             var     srcItems    =   e.Data.GetData(dataFormat) as List<string>;
 
             if (srcItems == null  ||  srcItems.Count <= 0)
             {
-                DriveFolder.logger.Warn("DragDropWithinNamesapceWithinDevice: No items to drop to folder ({0})", this.fullPath);
+                DriveFolder.logger.Warn("DragDropWithinNamespaceWithinDevice: No items to drop to folder ({0})", this.fullPath);
                 return;
             }
 
@@ -1143,7 +1143,7 @@ namespace Tinker.AirMount
 			}
 			catch (Exception ex)
 			{
-				DriveFolder.logger.Warn("DragDropWithinNamesapceWithinDevice: Problem determining source files folder due to {0}", ex.Message);
+				DriveFolder.logger.Warn("DragDropWithinNamespaceWithinDevice: Problem determining source files folder due to {0}", ex.Message);
 			}
 
             string  dstPath, srcPath;
@@ -1207,7 +1207,7 @@ namespace Tinker.AirMount
                 }
                 catch (Exception ex)
                 {
-                    DriveFolder.logger.Warn("DragDropWithinNamesapceWithinDevice: Problem moving file from ({0}) to ({1}) due to {2}", srcItem, this.fullPath, ex.Message);
+                    DriveFolder.logger.Warn("DragDropWithinNamespaceWithinDevice: Problem moving file from ({0}) to ({1}) due to {2}", srcItem, this.fullPath, ex.Message);
                 }
             }
 
