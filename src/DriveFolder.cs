@@ -1168,14 +1168,12 @@ namespace Tinker.AirMount
                         srcPath     =   srcFile.fullPath;
                         permission  =   srcFile.permission;
 
-                        string  thumbnailPath   =   srcFile.thumbnailPath;
-
                         // A new cached item is created at the destination path and the source
                         // entry is left in the cache. The server move happens afterwards through
                         // MoveItem.
                         dstFile     =   new DriveFile(this.fullPath, srcFile.name, srcFile.size, srcFile.modified);
                         dstFile.permission      =   permission;
-                        dstFile.thumbnailPath   =   thumbnailPath;
+                        dstFile.thumbnailPath   =   srcFile.thumbnailPath;
 
                         DriveCache.Instance.CacheFileAtPath(dstFile.fullPath, dstFile);
                         this.AddChild(dstFile);
@@ -1250,11 +1248,9 @@ namespace Tinker.AirMount
             DropSet     dropSet     =   new DropSet(dropId, this.deviceName);
             DropSetManager.Instance.AddDropSet(dropSet);
 
-            List<DropSetItem>   dropItems   =   null;
-
             // Progress entries are built from the FileDrop mirror paths. CopyFile later looks
             // items up by the source mirror path, so these two sets of paths must agree.
-            dropItems   =   this.DropSetItemsForPaths(mirrorPaths);
+            List<DropSetItem>   dropItems   =   this.DropSetItemsForPaths(mirrorPaths);
 
 			DriveFolder.logger.Debug("DragDropWithinNamespaceAcrossDevices: Drop {0} items to folder ({1})", dropItems.Count, this.fullPath);
 
@@ -1380,9 +1376,7 @@ namespace Tinker.AirMount
             DropSet     dropSet     =   new DropSet(dropId, this.deviceName);
             DropSetManager.Instance.AddDropSet(dropSet);
 
-            List<DropSetItem>   dropItems   =   null;
-
-            dropItems   =   this.DropSetItemsForPaths(files);
+            List<DropSetItem>   dropItems   =   this.DropSetItemsForPaths(files);
 
             if (dropItems != null && dropItems.Count > 0)
                 DropSetManager.Instance.UpdateDropSet(dropId, dropItems);
@@ -1395,7 +1389,7 @@ namespace Tinker.AirMount
             DriveFile           file    =   null;
             DriveFolder         folder  =   null;
 
-            foreach (var file_f in files)
+            foreach (var filePath in files)
             {
                 if (dropSet.Cancelled)
                 {
@@ -1410,11 +1404,11 @@ namespace Tinker.AirMount
 
                 try
                 {
-                    fi  =   new System.IO.FileInfo(file_f);
+                    fi  =   new System.IO.FileInfo(filePath);
 
                     // A directory is checked through its attributes, because FileInfo alone does
                     // not tell a file from a folder.
-                    if ((System.IO.File.GetAttributes(file_f) & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
+                    if ((System.IO.File.GetAttributes(filePath) & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
                     {
                         folder  =   new DriveFolder(this.fullPath, fi.Name, fi.LastWriteTime);
                         // New items start from READ_ONLY with DELETE added. DELETE is the only
@@ -1427,16 +1421,16 @@ namespace Tinker.AirMount
                         this.AddChild(folder);
                         outputPath  =   folder.GetMirrorPath();
 
-                        DriveFolder.logger.Debug("DragDropBeyondNamespace: Will copy ({0}) to ({1})", file_f, outputPath);
-                        this.CopyDirectory(file_f, outputPath, dropSet);
+                        DriveFolder.logger.Debug("DragDropBeyondNamespace: Will copy ({0}) to ({1})", filePath, outputPath);
+                        this.CopyDirectory(filePath, outputPath, dropSet);
                         success =   true;
-                        DriveFolder.logger.Debug("DragDropBeyondNamespace: Did copy ({0}) to ({1})", file_f, outputPath);
+                        DriveFolder.logger.Debug("DragDropBeyondNamespace: Did copy ({0}) to ({1})", filePath, outputPath);
                     }
                     else
                     {
                         if (fi.Name.Equals("desktop.ini", StringComparison.Ordinal))
                         {
-                            DriveFolder.logger.Warn("DragDropBeyondNamespace: Will not copy ({0})", file_f);
+                            DriveFolder.logger.Warn("DragDropBeyondNamespace: Will not copy ({0})", filePath);
                             continue;
                         }
 
@@ -1447,10 +1441,10 @@ namespace Tinker.AirMount
                         this.AddChild(file);
                         outputPath  =   file.GetMirrorPath();
 
-                        DriveFolder.logger.Debug("DragDropBeyondNamespace: Will copy ({0}) to ({1})", file_f, outputPath);
-                        this.CopyFile(file_f, outputPath, dropSet);
+                        DriveFolder.logger.Debug("DragDropBeyondNamespace: Will copy ({0}) to ({1})", filePath, outputPath);
+                        this.CopyFile(filePath, outputPath, dropSet);
                         success =   true;
-                        DriveFolder.logger.Debug("DragDropBeyondNamespace: Did copy ({0}) to ({1})", file_f, outputPath);
+                        DriveFolder.logger.Debug("DragDropBeyondNamespace: Did copy ({0}) to ({1})", filePath, outputPath);
 
                         // The view is refreshed after each file so that new files appear while a
                         // long drop is still running. Folders are shown only through the final
@@ -1460,7 +1454,7 @@ namespace Tinker.AirMount
                 }
                 catch (Exception ex)
                 {
-                    DriveFolder.logger.Warn("DragDropBeyondNamespace: Problem copying file from ({0}) to ({1}) due to {2}", file_f, this.fullPath, ex.Message);
+                    DriveFolder.logger.Warn("DragDropBeyondNamespace: Problem copying file from ({0}) to ({1}) due to {2}", filePath, this.fullPath, ex.Message);
 
                     if (file != null)
                         file.Delete();
@@ -1612,7 +1606,7 @@ namespace Tinker.AirMount
                             // 1048576-byte file gives floor(18.75) = 18. A zero Filesize makes the
                             // double division infinite or NaN, and the cast to int then has no
                             // meaningful value.
-                            progress            =   (int) System.Math.Floor((double) totalRead / (double) dropItem.Filesize * 100);
+                            progress            =   (int) System.Math.Floor((double) totalRead / dropItem.Filesize * 100);
                             dropItem.Progress   =   progress;
                         }
 
@@ -1668,7 +1662,7 @@ namespace Tinker.AirMount
                 // The file content can arrive as a storage pointer, a managed stream or an HGLOBAL
                 // handle. Each form is turned into a Stream; any other form is skipped for that
                 // descriptor.
-                if (objContent is nint)
+                if (objContent is IntPtr)
                     content = LogicNP.EZNamespaceExtensions.Utils.GetStreamFromStorage((IntPtr)objContent);
                 else if (objContent is System.IO.Stream)
                     content = objContent as System.IO.Stream;
@@ -1713,7 +1707,7 @@ namespace Tinker.AirMount
                     content.Close();
 
                     if (outputFile != null)
-                        ((IDisposable) outputFile).Dispose();
+                        outputFile.Dispose();
                 }
             }
 
