@@ -817,12 +817,12 @@ namespace Tinker.AirMount
         {
             // The address-bar and parsing forms apply only to full names. Names relative to the
             // folder always use the plain display name.
-            if ((flags & DisplayNameFlags.INFOLDER) == 0)
+            if ((flags & DisplayNameFlags.InFolder) == 0)
             {
-                if ((flags & DisplayNameFlags.FORADDRESSBAR) != 0)
+                if ((flags & DisplayNameFlags.ForAddressBar) != 0)
                     return this.GetPathForAddressBar();
 
-                if ((flags & DisplayNameFlags.FORPARSING) != 0)
+                if ((flags & DisplayNameFlags.ForParsing) != 0)
                     return this.GetPathForParsing();
             }
 

@@ -29,10 +29,7 @@ namespace LogicNP.EZNamespaceExtensions
 		Normal = 0,
 		InFolder = 0x1,
 		ForAddressBar = 0x4000,
-		ForParsing = 0x8000,
-		INFOLDER = InFolder,
-		FORADDRESSBAR = ForAddressBar,
-		FORPARSING = ForParsing
+		ForParsing = 0x8000
 	}
 
 	[Flags]
