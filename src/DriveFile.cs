@@ -32,10 +32,10 @@ namespace Tinker.AirMount
 		/// </summary>
 		internal string mirrorPath;
 
-		public DriveFile( string s )
+		public DriveFile( string path )
 		{
-			fullPath = s;
-			name = Path.GetFileName( s );
+			fullPath = path;
+			name = Path.GetFileName( path );
 		}
 
 		public DriveFile( string parentFolder, string name, long size, DateTime modified )
@@ -229,7 +229,7 @@ namespace Tinker.AirMount
 			writer.Write( modified.Ticks );
 			writer.Write( thumbnailModified.Ticks );
 			writer.Write( size );
-			writer.Write( (long)permission ); // FilesystemPermssion
+			writer.Write( (long)permission ); // FilesystemPermission
 			// BinaryWriter.Write(string) throws on null, so null paths are written as empty
 			// strings.
 			writer.Write( string.IsNullOrEmpty( thumbnailPath ) ? string.Empty : thumbnailPath );
@@ -244,31 +244,31 @@ namespace Tinker.AirMount
 
 		public override NSEItemAttributes GetAttributes( NSEItemAttributes attributes )
 		{
-			NSEItemAttributes folderAttributes = NSEItemAttributes.FileSystem;
+			NSEItemAttributes attribs = NSEItemAttributes.FileSystem;
 
 			// An item with no permission info is shown read-only but can still be copied, because
 			// CanCopy is added on every path below.
 			if ( permission == FilesystemPermission.NotAvailable )
 			{
-				folderAttributes |= NSEItemAttributes.ReadOnly;
+				attribs |= NSEItemAttributes.ReadOnly;
 			}
 			else
 			{
 				// Delete rights come from the Read bit and rename rights from the Write bit.
 				if ( ( permission & FilesystemPermission.Read ) == FilesystemPermission.Read )
 				{
-					folderAttributes |= NSEItemAttributes.CanDelete;
+					attribs |= NSEItemAttributes.CanDelete;
 				}
 
 				if ( ( permission & FilesystemPermission.Write ) == FilesystemPermission.Write )
 				{
-					folderAttributes |= NSEItemAttributes.CanRename;
+					attribs |= NSEItemAttributes.CanRename;
 				}
 			}
 
-			folderAttributes |= NSEItemAttributes.CanCopy;
+			attribs |= NSEItemAttributes.CanCopy;
 
-			return folderAttributes;
+			return attribs;
 		}
 
 		public override bool GetColumnValueEx( ref VARIANT value,
@@ -441,15 +441,15 @@ namespace Tinker.AirMount
 					return false;
 				}
 
-				string oldPath = Path.GetDirectoryName( this.fullPath );
-				if ( string.IsNullOrEmpty( oldPath ) )
+				string dirName = Path.GetDirectoryName( this.fullPath );
+				if ( string.IsNullOrEmpty( dirName ) )
 				{
 					return false;
 				}
 
 				// The rename stays inside the same parent folder, and a name given with separators
 				// is combined as it stands.
-				string newpath = Path.Combine( oldPath, e.NewName );
+				string newpath = Path.Combine( dirName, e.NewName );
 
 				// Notify the device to rename the item. Mirror path is not changed by device.                      
 				DriveBrowser.Instance.RenameItem( this.fullPath, newpath );
