@@ -56,7 +56,7 @@ namespace Tinker.AirMount
                     {
                         // Flushes after 1500 ms without new requests, or on the request after the
                         // first 7 queued without a flush.
-                        refresher = new Refresher(parent, 1500, 7, 
+                        refresher = new Refresher(parent, Refresher.WATCHDOG_TIMEOUT, Refresher.MAX_COUNTER, 
                                 (string rp) => {
                                     DriveBrowser.Instance.RefreshThumbnailAtDirectoryPath(rp);
                                 });

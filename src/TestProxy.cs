@@ -82,7 +82,7 @@ namespace Tinker.AirMount
                 ResourcePath = "/Jordan's iPhone/Videos/",
                 ModificationDate = DateTime.Now,
                 FileSize = 0,
-                Permission = (FilesystemPermission) 1
+                Permission = FilesystemPermission.READ_ONLY
             });
             list.Add(new FileMetadata
             {
@@ -90,7 +90,7 @@ namespace Tinker.AirMount
                 ResourcePath = "/Jordan's iPhone/Smart Albums/",
                 ModificationDate = DateTime.Now,
                 FileSize = 0,
-                Permission = (FilesystemPermission) 1
+                Permission = FilesystemPermission.READ_ONLY
             });
             list.Add(new FileMetadata
             {
@@ -98,7 +98,7 @@ namespace Tinker.AirMount
                 ResourcePath = "/Jordan's iPhone/Latest 25/",
                 ModificationDate = DateTime.Now,
                 FileSize = 0,
-                Permission = (FilesystemPermission) 1
+                Permission = FilesystemPermission.READ_ONLY
             });
             list.Add(new FileMetadata
             {
@@ -106,7 +106,7 @@ namespace Tinker.AirMount
                 ResourcePath = "/Jordan's iPhone/Screenshots/",
                 ModificationDate = DateTime.Now,
                 FileSize = 0,
-                Permission = (FilesystemPermission) 1
+                Permission = FilesystemPermission.READ_ONLY
             });
             list.Add(new FileMetadata
             {
@@ -114,7 +114,7 @@ namespace Tinker.AirMount
                 ResourcePath = "/Jordan's iPhone/Favorites/",
                 ModificationDate = DateTime.Now,
                 FileSize = 0,
-                Permission = (FilesystemPermission) 1
+                Permission = FilesystemPermission.READ_ONLY
             });
             // This key has no trailing backslash, so ContentsOfDirectory only matches a path given
             // in exactly this form.
