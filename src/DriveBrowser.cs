@@ -114,13 +114,11 @@ namespace Tinker.AirMount
 
             if (string.IsNullOrEmpty(e.Error))
             {
-                // The raw event paths are passed here rather than the converted ones. They match
-                // only while GetNamespacePath returns its input unchanged.
-                DidRenameItem(e.ItemPath, e.NewItemPath);
+                DidRenameItem(path, newPath);
             }
             else
             {
-                DidNotRenameItem(e.ItemPath, e.NewItemPath, e.Error);
+                DidNotRenameItem(path, newPath, e.Error);
             }
         }
 
