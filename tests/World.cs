@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Explorer;
 using NLog;
@@ -57,12 +58,15 @@ namespace Tinker.AirMount.Tests
 			return full;
 		}
 
-		/// <summary>Runs one command and gives what it printed while it ran, after its echo.</summary>
+		/// <summary>
+		/// Runs one command and gives what it printed while it ran, after its echo, less the refreshes
+		/// that earlier changes batched, which come at any time (tests wait for those by Printed).
+		/// </summary>
 		public static string Run( string line )
 		{
 			int mark = output.Length;
 			Assert.True( Host.Run( line ), output.Since( mark ) );
-			string printed = output.Since( mark );
+			string printed = Regex.Replace( output.Since( mark ), @"^\[shell\] refresh:.*\n", "", RegexOptions.Multiline );
 			return printed.Substring( printed.IndexOf( '\n' ) + 1 );
 		}
 
